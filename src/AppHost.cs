@@ -213,9 +213,9 @@ namespace PelveLia
             new LoginWindow(cfg, () =>
             {
                 SetupWindow.RunFolder(cfg,
-                    onDecide: ApplyShellSettings,
-                    onDone: () => StartEngine(),
-                    onCancel: () => main.Show());
+                    applyShell: ApplyShellSettings,
+                    startEngine: () => StartEngine(),
+                    whenDone: () => main.Show());
             }).Show(expired);
         }
 

@@ -447,7 +447,6 @@ namespace PelveLia
                         quotaHit = true;
                     }
                     else if (ae.Status == 507) { quotaFull = true; AddActivity(ActivityKind.Error, item.Path, "Speicher voll – nicht hochgeladen"); }
-                    else if (ae.Status == 422) { quotaHit = true; }   // Name nicht erlaubt: nicht als Fehler werten
                     else Skip(k, fi.LastWriteTimeUtc.Ticks, item.Path, ae.Message);
                 }
                 catch (IOException ex) { localPending = true; Log.Write("Upload später: " + item.Path + " – " + ex.Message); }

@@ -84,6 +84,37 @@ namespace PelveLia.Tests
         }
 
         [Fact]
+        public async Task UploadOverANewerCloudVersionKeepsBothVersions()
+        {
+            Config pc1 = SignIn("pc1"), pc2 = SignIn("pc2");
+            var e1 = Engine(pc1);
+            Write(pc1, "liste.txt", "v1");
+            await e1.RunOnce();
+
+            // Another device uploads between this engine's pull and its upload, so the upload gets a 409.
+            File.WriteAllText(Path.Combine(Dir, "other.txt"), "v2 von pc2");
+            bool raced = false;
+            e1.StatusChanged += s =>
+            {
+                if (raced || s.Title != "Lade hoch: liste.txt") return;
+                raced = true;
+                Task.Run(async () =>
+                {
+                    var rev = (await Feed(pc2)).Single(f => f.Path == "liste.txt").Rev;
+                    var other = Path.Combine(Dir, "other.txt");
+                    await Cloud(pc2).Upload("liste.txt", other, Util.Sha256File(other), 10, 0, rev, null, CancellationToken.None);
+                }).Wait();
+            };
+            Write(pc1, "liste.txt", "v2 von pc1, länger");
+            await e1.RunOnce();
+
+            Assert.True(raced);
+            Assert.Equal("v2 von pc2", Read(pc1, "liste.txt"));
+            var copy = Assert.Single(Directory.GetFiles(pc1.SyncFolder, "liste (Konflikt *).txt"));
+            Assert.Equal("v2 von pc1, länger", File.ReadAllText(copy));
+        }
+
+        [Fact]
         public async Task FullQuotaGivesTheErrorStatus()
         {
             Server.AddAccount("voll@example.de", Password, "Voll", quota: 10);

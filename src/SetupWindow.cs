@@ -160,7 +160,13 @@ namespace PelveLia
                     s.Finish("Alles bereit!", "Leg Dateien in deinen PrimeCloud-Ordner – sie erscheinen überall.");
                     await Task.Delay(1500);
                 }
-                catch (Exception ex) { Log.Write("Ordner-Einrichtung: " + ex); }
+                catch (Exception ex)
+                {
+                    Log.Write("Ordner-Einrichtung: " + ex);
+                    s.Text("Das hat nicht geklappt", ex.Message);
+                    Ui.Show(Ui.Find<Button>(s.w, "CloseBtn"), true);
+                    return;
+                }
                 s.w.Close();
                 whenDone();
             }));

@@ -113,7 +113,7 @@ namespace PelveLia
                     await SyncOnce();
                 } while (again);
             }
-            finally { lock (gate) running = false; }
+            finally { lock (gate) { running = false; if (again) Trigger(0); } }
         }
 
         public void Trigger(int delayMs)
@@ -162,7 +162,7 @@ namespace PelveLia
                         await SyncOnce();
                     } while (again && !cfg.Paused && !disposed);
                 }
-                finally { lock (gate) running = false; }
+                finally { lock (gate) { running = false; if (again) Trigger(0); } }
             });
         }
 
@@ -376,6 +376,7 @@ namespace PelveLia
             bool quotaHit = false;
             quotaFull = false;
             localPending = false;
+            unreadable.Clear();
             var scan = new Dictionary<string, ScanItem>();
             Walk(new DirectoryInfo(root), "", scan);
 
@@ -447,12 +448,14 @@ namespace PelveLia
                         quotaHit = true;
                     }
                     else if (ae.Status == 507) { quotaFull = true; AddActivity(ActivityKind.Error, item.Path, "Speicher voll – nicht hochgeladen"); }
+                    else if (ae.Status == 422) { skipped[k] = fi.LastWriteTimeUtc.Ticks; }   // Name nicht erlaubt: überspringen, nicht als Fehler werten
                     else Skip(k, fi.LastWriteTimeUtc.Ticks, item.Path, ae.Message);
                 }
                 catch (IOException ex) { localPending = true; Log.Write("Upload später: " + item.Path + " – " + ex.Message); }
             }
 
-            var gone = state.Entries.Values.Where(e => !scan.ContainsKey(Key(e.Path)) && !IsIgnoredRel(e.Path))
+            var gone = state.Entries.Values.Where(e => !scan.ContainsKey(Key(e.Path)) && !IsIgnoredRel(e.Path)
+                    && !unreadable.Any(u => u.Length == 0 || Key(e.Path).StartsWith(Key(u) + "/", StringComparison.Ordinal)))
                 .OrderByDescending(e => e.Path.Count(c => c == '/')).ThenBy(e => e.IsDir).ToList();
             foreach (var g in gone)
             {
@@ -497,7 +500,7 @@ namespace PelveLia
         {
             IEnumerable<FileSystemInfo> items;
             try { items = dir.EnumerateFileSystemInfos().ToList(); }
-            catch (Exception ex) { Log.Write("Ordner nicht lesbar: " + dir.FullName + " – " + ex.Message); return; }
+            catch (Exception ex) { Log.Write("Ordner nicht lesbar: " + dir.FullName + " – " + ex.Message); unreadable.Add(rel); return; }
             foreach (FileSystemInfo fsi in items)
             {
                 if (IsIgnoredName(fsi.Name) || (fsi.Attributes & FileAttributes.ReparsePoint) != 0) continue;
@@ -616,5 +619,6 @@ namespace PelveLia
         }
 
         private bool quotaFull; private bool localPending;
+        private readonly List<string> unreadable = new List<string>();   // Ordner, deren Inhalt diesmal fehlt – nichts darin gilt als gelöscht
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -184,6 +185,30 @@ namespace PelveLia.Tests
             Assert.Equal(SyncPhase.Idle, engine.Status.Phase);
             Assert.Equal(1, engine.SkippedCount);
             Assert.Equal(new[] { "gut.txt" }, (await Feed(pc)).Select(f => f.Path));
+        }
+
+        [DllImport("libc")] static extern int chmod(string path, int mode);
+        [DllImport("libc")] static extern int seteuid(int euid);
+
+        [Fact]
+        public async Task UnreadableFolderKeepsItsFilesInTheCloud()
+        {
+            var pc = SignIn("pc1");
+            var engine = Engine(pc);
+            var fotos = Path.Combine(pc.SyncFolder, "Fotos");
+            Directory.CreateDirectory(fotos);
+            File.WriteAllText(Path.Combine(fotos, "urlaub.jpg"), "Bild");
+            await engine.RunOnce();
+
+            // Access denied to the folder. Root reads it all the same, so the cycle runs as "nobody",
+            // for whom the rest of the test folder stays writable.
+            foreach (var d in Directory.GetDirectories(Dir, "*", SearchOption.AllDirectories).Append(Dir)) chmod(d, 0x1FF);
+            chmod(fotos, 0);
+            seteuid(65534);
+            try { await engine.RunOnce(); }
+            finally { seteuid(0); chmod(fotos, 0x1FF); }
+
+            Assert.False(Assert.Single(await Feed(pc), f => f.Path == "Fotos/urlaub.jpg").Deleted);
         }
 
         [Fact]

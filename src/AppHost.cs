@@ -78,8 +78,8 @@ namespace PelveLia
         /// Dateien bleibt auf dem PC.
         static int Uninstall()
         {
-            var testApp = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-            Ui.InitTheme(testApp);
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            Ui.InitTheme(app);
             if (!Ui.Confirm("PrimeCloud deinstallieren?",
                 "Das Programm wird entfernt. Dein Cloud-Ordner mit allen Dateien bleibt auf dem PC, und in der Cloud geht nichts verloren.",
                 "Deinstallieren", true, true))
@@ -92,8 +92,8 @@ namespace PelveLia
         /// Den Link für eine Datei im Cloud-Ordner öffentlich erzeugen und in die Zwischenablage legen.
         static int ShareLink(string fullPath)
         {
-            var testApp = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-            Ui.InitTheme(testApp);
+            var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+            Ui.InitTheme(app);
 
             var cfg = Config.Load();
             var token = cfg.GetToken();

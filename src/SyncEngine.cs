@@ -194,13 +194,13 @@ namespace PelveLia
             {
                 SetStatus(SyncPhase.Syncing, "Wird synchronisiert …");
                 await Pull(ct);
-                bool localSomething = await Push(ct);
+                bool pullAgain = await Push(ct);
                 SaveState();
 
                 JObj q = await api.Cursor();
                 UpdateQuota(q.Long("used_bytes"), q.Long("quota_bytes"), q.Obj("plan"));
 
-                if (localSomething) { lock (gate) again = true; }
+                if (pullAgain) { lock (gate) again = true; }
                 else if (UsedBytes >= QuotaBytes && QuotaBytes > 0 && quotaFull)
                     SetStatus(SyncPhase.Error, "Dein Speicherplatz ist voll", "Manche Dateien konnten nicht hochgeladen werden.");
                 else SetStatus(SyncPhase.Idle, "Alles auf dem neuesten Stand",
@@ -373,7 +373,7 @@ namespace PelveLia
         // ---------------------------------------------------------------
         async Task<bool> Push(CancellationToken ct)
         {
-            bool quotaHit = false;
+            bool pullAgain = false;
             quotaFull = false;
             localPending = false;
             unreadable.Clear();
@@ -445,7 +445,7 @@ namespace PelveLia
                         state.Entries.Remove(k);
                         LowerCursor(ae.Body);
                         AddActivity(ActivityKind.Conflict, item.Path, "Konflikt – deine Version heißt jetzt „" + Path.GetFileName(keep) + "“");
-                        quotaHit = true;
+                        pullAgain = true;
                     }
                     else if (ae.Status == 507) { quotaFull = true; AddActivity(ActivityKind.Error, item.Path, "Speicher voll – nicht hochgeladen"); }
                     else if (ae.Status == 422) { skipped[k] = fi.LastWriteTimeUtc.Ticks; }   // Name nicht erlaubt: überspringen, nicht als Fehler werten
@@ -473,11 +473,11 @@ namespace PelveLia
                 {
                     if (ae.IsTransient || ae.Status == 401) throw;
                     state.Entries.Remove(k);   // schon weg/umbenannt → entspricht dem Soll-Zustand
-                    if (ae.Status == 409 && !g.IsDir) { LowerCursor(ae.Body); quotaHit = true; }
+                    if (ae.Status == 409 && !g.IsDir) { LowerCursor(ae.Body); pullAgain = true; }
                     else if (ae.Status != 409) Log.Write("Löschen fehlgeschlagen: " + g.Path + " – " + ae.Message);
                 }
             }
-            return quotaHit;
+            return pullAgain;
         }
 
         void LowerCursor(JObj errorBody)

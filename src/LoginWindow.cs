@@ -98,7 +98,7 @@ namespace PelveLia {
         private string Server {
             get {
                 string s = serverBox.Text.Trim().TrimEnd('/');
-                if (s.Length == 0) s = "https://cloud.example";
+                if (s.Length == 0) s = Config.DefaultServer;
                 if (!s.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
                     && !s.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) s = "https://" + s;
                 return s;

@@ -36,7 +36,7 @@ namespace PelveLia
         private bool disposed;
 
         private readonly Dictionary<string, long> skipped = new Dictionary<string, long>();
-        private static readonly string[] IgnoredNames = { "desktop.ini", "thumbs.db", ".ds_store", ".zenvofen" };
+        private static readonly string[] IgnoredNames = { "desktop.ini", "thumbs.db", ".ds_store", TmpDirName };
         private static readonly string[] IgnoredPrefixes = { "~$", ".~lock." };
         private static readonly string[] IgnoredSuffixes = { ".tmp", ".part", ".crdownload", ".partial" };
 

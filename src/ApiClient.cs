@@ -26,7 +26,7 @@ namespace PelveLia
             this.server = (server ?? "").TrimEnd('/');
             // Uploads and downloads may take longer than any fixed limit; plain calls get their own
             // timeout in Call.
-            http = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+            http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
             if (token != null) http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         }
 

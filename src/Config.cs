@@ -35,14 +35,14 @@ namespace PelveLia
                 // The PAC_APPDATA environment variable overrides the default data folder.
                 string dir = Environment.GetEnvironmentVariable("PAC_APPDATA");
                 if (string.IsNullOrEmpty(dir))
-                    dir = System.IO.Path.Combine(
+                    dir = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZenvoFen Cloud");
                 Directory.CreateDirectory(dir);
                 return dir;
             }
         }
 
-        static string FilePath { get { return System.IO.Path.Combine(AppDataDir, "config.json"); } }
+        static string FilePath { get { return Path.Combine(AppDataDir, "config.json"); } }
 
         public static Config Load()
         {

@@ -7,7 +7,7 @@ namespace PelveLia
     /// Einfaches Logbuch im Datenordner – für den Support, wenn etwas hakt.
     static class Log
     {
-        public static string FilePath { get { return System.IO.Path.Combine(Config.AppDataDir, "log.txt"); } }
+        public static string FilePath { get { return Path.Combine(Config.AppDataDir, "log.txt"); } }
 
         static readonly object Lock = new object();
 

@@ -220,7 +220,7 @@ namespace PelveLia
         // ---------------------------------------------------------------
         // Cloud → Ordner
         // ---------------------------------------------------------------
-        async Task Pull(System.Threading.CancellationToken ct)
+        async Task Pull(CancellationToken ct)
         {
             var retry = state.Retry.ToList();
             state.Retry.Clear();
@@ -240,7 +240,7 @@ namespace PelveLia
             }
         }
 
-        async Task ApplySafe(RemoteFile c, List<RemoteFile> dirDeletes, System.Threading.CancellationToken ct)
+        async Task ApplySafe(RemoteFile c, List<RemoteFile> dirDeletes, CancellationToken ct)
         {
             try { await ApplyRemote(c, dirDeletes, ct); }
             catch (IOException ex) { Defer(c, ex); }
@@ -254,7 +254,7 @@ namespace PelveLia
             state.Retry.Add(c);
         }
 
-        async Task ApplyRemote(RemoteFile c, List<RemoteFile> dirDeletes, System.Threading.CancellationToken ct)
+        async Task ApplyRemote(RemoteFile c, List<RemoteFile> dirDeletes, CancellationToken ct)
         {
             if (IsIgnoredRel(c.Path)) return;
             string k = Key(c.Path), full = Full(c.Path);
@@ -301,7 +301,7 @@ namespace PelveLia
             await DownloadTo(c, full, ct);
         }
 
-        async Task DownloadTo(RemoteFile c, string full, System.Threading.CancellationToken ct)
+        async Task DownloadTo(RemoteFile c, string full, CancellationToken ct)
         {
             string part = Path.Combine(tmpDir, Guid.NewGuid().ToString("N") + ".part");
             try
